@@ -46,7 +46,7 @@ namespace WaveDefense
             if (_runner != null) UnityEngine.Object.Destroy(_runner.gameObject);
 
             // Only this plugin's patches are removed, by its own id.
-            new Harmony(PluginGuid).UnpatchSelf();
+            new Harmony(PluginGuid).UnpatchAll(PluginGuid);
 
             UnityEngine.Debug.Log("[WaveDefense] Unloaded for a hot reload.");
         }

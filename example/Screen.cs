@@ -1,0 +1,64 @@
+using Burst2Flame;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>The player's eyes: runs frames and prints what the screen shows each time it changes.</summary>
+static class Screen
+{
+    static readonly Dictionary<string, string> Seen = new Dictionary<string, string>();
+
+    public static void Frames(int count)
+    {
+        for (var i = 0; i < count; i++)
+        {
+            Engine.RunFrame();
+            Look();
+        }
+    }
+
+    public static void Seconds(float seconds) => Frames((int)Math.Ceiling(seconds / Engine.FrameStep));
+
+    /// <summary>Frames until the condition holds, for at most the given seconds.</summary>
+    public static void Until(Func<bool> condition, float seconds = 30f)
+    {
+        for (var i = 0; i < seconds / Engine.FrameStep && !condition(); i++) Frames(1);
+        if (!condition()) throw new TimeoutException("the screen never got there");
+    }
+
+    static void Show(string what, string now)
+    {
+        Seen.TryGetValue(what, out var before);
+        if (now == before) return;
+        Seen[what] = now;
+        if (now != null) Console.WriteLine($"  [{what}] {now}");
+    }
+
+    static void Look()
+    {
+        var gui = GUIManager.instance;
+        if (gui == null) return;
+        Show("screen", gui.CurrentGuiState.ToString());
+        var menu = MainMenu.Instance;
+        var page = new[] { menu.gameModeControlsSinglePlayer, menu.gameModeControlsOnline, menu.gameModeControlsIP }.FirstOrDefault(p => p.activeInHierarchy);
+        Show("menu", page == null ? null : page.name + " page: " + string.Join(" | ", Enumerable.Range(0, page.transform.Find("Buttons").childCount)
+            .Select(i => page.transform.Find("Buttons").GetChild(i)).Where(b => b.gameObject.activeSelf).Select(Button)));
+        var chooser = CharacterChoiceManager.Instance;
+        Show("heroes", !CharacterChoiceManager.IsNotNullAndIsActive ? null : $"{chooser.AllMyCharactersInCurrentGameMode.Count} heroes: " +
+            string.Join(", ", chooser.Tiles.Select(c => $"{c.CharacterName} (level {c.Level})")) + (chooser.createCharacterBtn.gameObject.activeSelf ? " [Create a hero]" : ""));
+        var popup = ConfirmWindow.Instance;
+        Show("popup", !popup.gameObject.activeInHierarchy ? null : $"{popup.Title}: {popup.Text.Replace("\n", " / ")} " +
+            string.Join(" ", popup.Buttons.Select(b => $"[{b.label}]")));
+        Show("top bar", gui.CurrentGuiState == GUIState.Battle ? gui.TopText : null);
+        Show("title", string.Join(" ", gui.GetComponentsInChildren<Text>().Where(t => t.transform.Parent?.Parent?.gameObject.name == "Wave Defense Title")
+            .Select(t => System.Text.RegularExpressions.Regex.Replace(t.text, "<[^>]+>", "").Replace("\n", " "))) is var t && t.Length > 0 ? t : null);
+        Show("results", PostBattleManager.Instance?.Shown?.Replace("<size=120>", "").Replace("</size>", "").Replace("<size=44>", "").Replace("\n", " "));
+    }
+
+    static string Button(Transform b)
+    {
+        var labels = b.GetComponentsInChildren<TextMeshProUGUI>(true).Where(l => l.gameObject.activeInHierarchy).Select(l => l.text);
+        var button = b.GetComponent<UnityEngine.UI.Button>();
+        return string.Join(" / ", labels) + (button.interactable ? "" : " (locked, dimmed)".Replace(", dimmed", b.GetComponentInChildren<TextMeshProUGUI>().color.a < 1 ? ", dimmed" : ""));
+    }
+}
