@@ -2,7 +2,9 @@
 // dotnet run --project example [-- Key=value ...]   (each Key=value goes into the plugin's .cfg, as a player sets it)
 using BepInEx;
 using BepInEx.Bootstrap;
+using Burst2Flame;
 using HarmonyLib;
+using TMPro;
 using UnityEngine;
 using WaveDefense;
 
@@ -19,8 +21,72 @@ Boot.Up(Path.Combine(home, "data"));
 Screen.Frames(2);
 Console.WriteLine("> the runner: " + (GameObject.Find("WaveDefense") ? "on the scene, ticking every frame" : "missing"));
 
-Console.WriteLine("> hot reload: Plugin.DevUnload()");
-Plugin.DevUnload();
+// The player's save: one level 30 campaign hero and three who can't play Wave Defense.
+GameLogic.instance.AllMyCharacters.AddRange(new[]
+{
+    new Character { CharacterName = "Aria", Level = 30 },
+    new Character { CharacterName = "Bram", Level = 18 },
+    new Character { CharacterName = "Cora", Level = 30, IsRoguelikeCharacter = true },
+    new Character { CharacterName = "Dax", Level = 30, HardcoreDeath = true },
+});
+var menu = MainMenu.Instance;
+var chooser = CharacterChoiceManager.Instance;
+var net = NetworkingManager.Instance;
+Character Hero(string name) => GameLogic.instance.AllMyCharacters.First(c => c.CharacterName == name);
+
+Console.WriteLine("> the player looks at the three mode pages");
+foreach (var page in new[] { menu.gameModeControlsOnline, menu.gameModeControlsIP, menu.gameModeControlsSinglePlayer })
+{
+    menu.OpenPage(page);
+    Screen.Seconds(1.1f);
+}
+if (args.Contains("Enabled=false")) { Unload(); return; }
+
+Console.WriteLine("> a plain campaign game with Bram, then back to the main menu");
+Press("Campaign");
+chooser.ChooseTile(Hero("Bram"));
+chooser.AcceptButtonPressed();
 Screen.Frames(1);
-var left = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.PluginGuid));
-Console.WriteLine($"> after the unload: {left} patches of {Plugin.PluginGuid} left; the runner: " + (GameObject.Find("WaveDefense") ? "still there" : "gone"));
+net.ExitToMainMenu();
+Screen.Frames(1);
+
+Console.WriteLine("> single player page, the Wave Defense button");
+menu.OpenPage(menu.gameModeControlsSinglePlayer);
+Press("Wave Defense");
+Console.WriteLine($"> chosen: {WaveMode.Chosen}; the game's log: {menu.Log.Last()}");
+Console.WriteLine("> Accept with Bram still in the party");
+chooser.AcceptButtonPressed();
+Screen.Frames(1);
+Console.WriteLine($"> accepted: {net.MyPartyCharacters.Count} heroes");
+ConfirmWindow.Instance.Press("OK");
+chooser.ChooseTile(Hero("Bram"));
+chooser.ChooseTile(Hero("Aria"));
+chooser.AcceptButtonPressed();
+Screen.Frames(1);
+
+Console.WriteLine("> the player goes back to the main menu from town");
+net.ExitToMainMenu();
+Screen.Frames(1);
+Console.WriteLine($"> chosen: {WaveMode.Chosen}");
+menu.OpenPage(menu.gameModeControlsSinglePlayer);
+Press("Campaign");
+net.ExitToMainMenu();
+Screen.Frames(1);
+Unload();
+
+void Press(string label)
+{
+    var page = new[] { menu.gameModeControlsSinglePlayer, menu.gameModeControlsOnline, menu.gameModeControlsIP }.First(p => p.activeInHierarchy);
+    Console.WriteLine($"> the player clicks {label}");
+    page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.text == label).transform.Parent.GetComponent<UnityEngine.UI.Button>().Press();
+    Screen.Frames(1);
+}
+
+void Unload()
+{
+    Console.WriteLine("> hot reload: Plugin.DevUnload()");
+    Plugin.DevUnload();
+    Screen.Frames(1);
+    var left = Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Contains(Plugin.PluginGuid));
+    Console.WriteLine($"> after the unload: {left} patches of {Plugin.PluginGuid} left; the runner: " + (GameObject.Find("WaveDefense") ? "still there" : "gone"));
+}

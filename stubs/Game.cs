@@ -178,18 +178,22 @@ public class CharacterChoiceManager : MonoBehaviour
     public List<Character> AllMyCharactersInCurrentGameMode =>
         GameLogic.instance.AllMyCharacters.Where(c => c.IsRoguelikeCharacter == RoguelikeMode).ToList();
 
+    /// <summary>The screen opens with the last party the player took still chosen.</summary>
     public void OpenCharacterChoiceManager()
     {
         gameObject.SetActive(true);
-        NetworkingManager.Instance.PartyCharactersUnaccepted.Clear();
         ExecuteRefreshCharacters();
     }
 
     public void ExecuteRefreshCharacters() =>
         Tiles = GameLogic.instance.AllMyCharacters.Where(c => c.IsRoguelikeCharacter == RoguelikeMode && !c.IsDeleted).ToList();
 
-    /// <summary>The player puts a hero into the party.</summary>
-    public void ChooseTile(Character c) => NetworkingManager.Instance.PartyCharactersUnaccepted.Add(c);
+    /// <summary>The player puts a hero into the party, or takes one out.</summary>
+    public void ChooseTile(Character c)
+    {
+        var party = NetworkingManager.Instance.PartyCharactersUnaccepted;
+        if (!party.Remove(c)) party.Add(c);
+    }
 
     public void AcceptButtonPressed()
     {
@@ -225,6 +229,8 @@ public class NetworkingManager : MonoBehaviour
         SteamManager.instance.CurrentLobby = null;
         GameLogic.instance.GameStarted = false;
         PortalManager.Instance.CurrentIsland = null;
+        LoadingScreen.Instance.StopAllCoroutines();
+        LoadingScreen.Instance.IsLoading = LoadingScreen.Instance.MainFadeActive = false;
         CharacterChoiceManager.Instance.gameObject.SetActive(false);
         GUIManager.instance.CurrentGuiState = GUIState.GameMode;
         MainMenu.Instance.gameObject.SetActive(true);

@@ -28,7 +28,7 @@ public class LoadTests
         var button = page.transform.Find("Buttons/" + WaveMenu.ButtonName).GetComponent<Button>();
         Assert.True(button.interactable);
         MainMenu.Instance.OpenPage(page);
-        TestGame.Frames(1);
+        TestGame.Frames(11);
         // The runner ticked the menu: no hero qualifies, so the button is locked.
         Assert.False(button.interactable);
     }

@@ -1,5 +1,7 @@
 using System.Reflection;
 using BepInEx;
+using Burst2Flame;
+using TMPro;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using WaveDefense;
@@ -21,10 +23,31 @@ sealed class TestGame : IDisposable
         typeof(WaveNet).GetField("_unloaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         if (menuFirst) Boot.Up(Path.Combine(Folder, "data"));
         Chainloader.Start(typeof(StolenRealmModAPI.StolenRealmMod).Assembly, typeof(Plugin).Assembly);
-        if (!menuFirst) Boot.Up(Path.Combine(Folder, "data"));
+        if (!menuFirst) { Boot.Up(Path.Combine(Folder, "data")); Frames(1); }
     }
 
     public static void Frames(int count) => Engine.RunFrames(count);
+
+    /// <summary>A hero of the player's save.</summary>
+    public static Character Hero(string name, int level = 30, bool roguelike = false, bool dead = false)
+    {
+        var hero = new Character { CharacterName = name, Level = level, IsRoguelikeCharacter = roguelike, HardcoreDeath = dead };
+        GameLogic.instance.AllMyCharacters.Add(hero);
+        return hero;
+    }
+
+    /// <summary>The button of a menu page that carries this label.</summary>
+    public static UnityEngine.UI.Button Button(GameObject page, string label) =>
+        page.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.text == label).transform.Parent.GetComponent<UnityEngine.UI.Button>();
+
+    /// <summary>The player opens a page and clicks a button on it.</summary>
+    public static void Click(GameObject page, string label)
+    {
+        MainMenu.Instance.OpenPage(page);
+        Frames(11);
+        Button(page, label).Press();
+        Frames(1);
+    }
 
     public void Dispose()
     {
