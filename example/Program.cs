@@ -4,11 +4,13 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Burst2Flame;
 using HarmonyLib;
+using Stolen_Realm_Script;
 using TMPro;
 using UnityEngine;
 using WaveDefense;
 
 var home = Path.Combine(AppContext.BaseDirectory, "game");
+if (Directory.Exists(home)) Directory.Delete(home, true);
 Paths.BepInExRootPath = Path.Combine(home, "BepInEx");
 Directory.CreateDirectory(Paths.ConfigPath);
 File.WriteAllLines(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"),
@@ -64,15 +66,50 @@ chooser.ChooseTile(Hero("Aria"));
 chooser.AcceptButtonPressed();
 Screen.Frames(1);
 
-Console.WriteLine("> the player goes back to the main menu from town");
-net.ExitToMainMenu();
-Screen.Frames(1);
-Console.WriteLine($"> chosen: {WaveMode.Chosen}");
+Run(fallOn: 6, status: true);
+Console.WriteLine("> a second run, the party remembered");
+menu.OpenPage(menu.gameModeControlsSinglePlayer);
+Press("Wave Defense");
+chooser.AcceptButtonPressed();
+Run(fallOn: 3, status: false);
+Console.WriteLine($"> chosen: {WaveMode.Chosen}; Records.Best: " + string.Join(", ", GameLogic.instance.AllMyCharacters.Select(h => $"{h.CharacterName} {Records.Best(h.Guid)}")));
 menu.OpenPage(menu.gameModeControlsSinglePlayer);
 Press("Campaign");
 net.ExitToMainMenu();
 Screen.Frames(1);
 Unload();
+
+// A run from town: the quest, the island, the arena; the player clears every wave until fallOn, then lets the party fall.
+void Run(int fallOn, bool status)
+{
+    Screen.Until(() => QuestManager.instance.CurrentQuest != null);
+    Console.WriteLine($"> quest '{QuestManager.instance.CurrentQuest.Name}' on; the game's level: {Game.Instance.CurrentActiveGameLevel}");
+    Screen.Until(() => Waves.Active);
+    Console.WriteLine("> the player places the party");
+    GameLogic.instance.EndPlacement();
+    Screen.Frames(3);
+    var root = net.NetworkManager.Root;
+    List<Character> Enemies() => root.CharactersInBattle.Where(c => c.TeamIndex == 1 && !c.IsDead).ToList();
+    while (true)
+    {
+        Console.WriteLine($"> wave {Waves.Wave} on the field: " + string.Join(", ", Enemies().GroupBy(e => e.CharacterName).Select(g => $"{g.Key} x{g.Count()}")));
+        if (status && Waves.Wave == 3) Console.WriteLine("> Waves.Status: " + Waves.Status());
+        if (Waves.Wave == fallOn) break;
+        var wave = Waves.Wave;
+        foreach (var e in Enemies()) e.Kill();
+        Screen.Until(() => Waves.Wave > wave || !Waves.Active);
+        GameLogic.instance.NextTurn();
+        Screen.Frames(1);
+    }
+    Console.WriteLine("> the party falls");
+    foreach (var hero in net.PartyCharacters) hero.Kill();
+    Screen.Until(() => PostBattleManager.Instance.Shown != null);
+    Console.WriteLine($"> the player continues; {Enemies().Count} enemies standing, experience {GameLogic.instance.Experience}");
+    PostBattleManager.Instance.Continue();
+    Screen.Until(() => ConfirmWindow.Instance.gameObject.activeSelf);
+    ConfirmWindow.Instance.Press("Main Menu");
+    Screen.Frames(2);
+}
 
 void Press(string label)
 {

@@ -317,7 +317,6 @@ namespace Burst2Flame
     public class CharacterInfo
     {
         public string name;
-        public EnemyGroup Group;
         public EnemyType enemyType;
         public float EnemyBasePointValue;
         public int MinLevel;
@@ -414,37 +413,37 @@ namespace Burst2Flame
             [EnemyGroup.Undead] = "Ashen Peaks", [EnemyGroup.Drakes] = "Ashen Peaks", [EnemyGroup.Goblins] = "Frostmere",
         };
 
-        /// <summary>The game's enemies: faction, type, point value and minimum level.</summary>
-        public readonly List<CharacterInfo> Enemies = new List<CharacterInfo>
+        /// <summary>The game's enemies, in a pool for each faction: type, point value and minimum level.</summary>
+        public readonly Dictionary<EnemyGroup, List<CharacterInfo>> Pools = new Dictionary<EnemyGroup, List<CharacterInfo>>
         {
-            E("Bandit Cutthroat", EnemyGroup.Bandits, EnemyType.Monster, 20, 1), E("Bandit Archer", EnemyGroup.Bandits, EnemyType.Monster, 25, 5),
-            E("Bandit Mob", EnemyGroup.Bandits, EnemyType.Swarm, 15, 1), E("Bandit Raider", EnemyGroup.Bandits, EnemyType.Raid, 35, 10),
-            E("Bandit Captain", EnemyGroup.Bandits, EnemyType.Elite, 60, 10), E("Bandit Champion", EnemyGroup.Bandits, EnemyType.Champion, 80, 15),
-            E("Bandit King", EnemyGroup.Bandits, EnemyType.Boss, 150, 8), E("Bandit Warlord", EnemyGroup.Bandits, EnemyType.Boss, 200, 22),
-            E("Grey Wolf", EnemyGroup.Wolves, EnemyType.Monster, 20, 1), E("Wolf Pack", EnemyGroup.Wolves, EnemyType.Swarm, 15, 1),
-            E("Dire Wolf", EnemyGroup.Wolves, EnemyType.Elite, 60, 12), E("Wolf Mother", EnemyGroup.Wolves, EnemyType.Boss, 140, 12),
-            E("Skeleton", EnemyGroup.Undead, EnemyType.Monster, 20, 1), E("Ghoul", EnemyGroup.Undead, EnemyType.Raid, 35, 8),
-            E("Death Knight", EnemyGroup.Undead, EnemyType.Elite, 70, 15), E("Lich", EnemyGroup.Undead, EnemyType.Boss, 180, 20),
-            E("Drake Whelp", EnemyGroup.Drakes, EnemyType.Monster, 40, 32), E("Ash Dragon", EnemyGroup.Drakes, EnemyType.Boss, 250, 25),
-            E("Goblin", EnemyGroup.Goblins, EnemyType.Monster, 15, 1), E("Goblin Horde", EnemyGroup.Goblins, EnemyType.Swarm, 10, 1),
-            E("Goblin Chief", EnemyGroup.Goblins, EnemyType.Elite, 50, 5), E("Goblin Champion", EnemyGroup.Goblins, EnemyType.Champion, 70, 10),
+            [EnemyGroup.Bandits] = new List<CharacterInfo> { E("Bandit Cutthroat", EnemyType.Monster, 20, 1), E("Bandit Archer", EnemyType.Monster, 25, 5),
+                E("Bandit Mob", EnemyType.Swarm, 15, 1), E("Bandit Raider", EnemyType.Raid, 35, 10), E("Bandit Captain", EnemyType.Elite, 60, 10),
+                E("Bandit Champion", EnemyType.Champion, 80, 15), E("Bandit King", EnemyType.Boss, 150, 8), E("Bandit Warlord", EnemyType.Boss, 200, 22) },
+            [EnemyGroup.Wolves] = new List<CharacterInfo> { E("Grey Wolf", EnemyType.Monster, 20, 1), E("Wolf Pack", EnemyType.Swarm, 15, 1),
+                E("Dire Wolf", EnemyType.Elite, 60, 12), E("Wolf Mother", EnemyType.Boss, 140, 12) },
+            [EnemyGroup.Undead] = new List<CharacterInfo> { E("Skeleton", EnemyType.Monster, 20, 1), E("Ghoul", EnemyType.Raid, 35, 8),
+                E("Death Knight", EnemyType.Elite, 70, 15), E("Lich", EnemyType.Boss, 180, 20) },
+            [EnemyGroup.Drakes] = new List<CharacterInfo> { E("Drake Whelp", EnemyType.Monster, 40, 32), E("Ash Dragon", EnemyType.Boss, 250, 25) },
+            [EnemyGroup.Goblins] = new List<CharacterInfo> { E("Goblin", EnemyType.Monster, 15, 1), E("Goblin Horde", EnemyType.Swarm, 10, 1),
+                E("Goblin Chief", EnemyType.Elite, 50, 5), E("Goblin Champion", EnemyType.Champion, 70, 10) },
         };
 
-        static CharacterInfo E(string name, EnemyGroup group, EnemyType type, float points, int minLevel) =>
-            new CharacterInfo { name = name, Group = group, enemyType = type, EnemyBasePointValue = points, MinLevel = minLevel };
+        static CharacterInfo E(string name, EnemyType type, float points, int minLevel) =>
+            new CharacterInfo { name = name, enemyType = type, EnemyBasePointValue = points, MinLevel = minLevel };
 
+        /// <summary>A faction's enemies of these types at this level; the pool's empty slots come with them.</summary>
         public List<CharacterInfo> GetEnemyPool(EnemyGroup group, int level, List<EnemyType> types) =>
-            Enemies.Where(e => e.Group == group && e.MinLevel <= level && types.Contains(e.enemyType)).ToList();
+            Pools[group].Where(e => e == null || e.MinLevel <= level && types.Contains(e.enemyType)).ToList();
 
         IEnumerable<EnemyGroup> RegionOf(TerrainType terrain) =>
             Homes.Where(h => Regions[h.Value].Contains(terrain)).Select(h => h.Key);
 
         /// <summary>The terrain's region's factions with enemies at this level.</summary>
         public List<EnemyGroup> GetPossibleEnemyGroups(TerrainType terrain, TimeOfDay timeOfDay, int level) =>
-            RegionOf(terrain).Where(g => Enemies.Any(e => e.Group == g && e.MinLevel <= level)).ToList();
+            RegionOf(terrain).Where(g => Pools[g].Any(e => e != null && e.MinLevel <= level)).ToList();
 
         public List<CharacterInfo> GetPossibleBossCharacters(TerrainType terrain, TimeOfDay timeOfDay, int level) =>
-            RegionOf(terrain).SelectMany(g => GetEnemyPool(g, level, new List<EnemyType> { EnemyType.Boss })).ToList();
+            RegionOf(terrain).SelectMany(g => GetEnemyPool(g, level, new List<EnemyType> { EnemyType.Boss })).Where(e => e != null).ToList();
     }
 
     public class NetworkManager
@@ -499,7 +498,7 @@ namespace Burst2Flame
         public static List<CharacterInfo> GetEnemiesByGroupAndPoints(List<EnemyGroup> groups, float points, int level, List<EnemyType> types = null)
         {
             var settings = GlobalSettingsManager.instance.globalSettings;
-            var pool = groups.SelectMany(g => settings.GetEnemyPool(g, level, types ?? Regular)).ToList();
+            var pool = groups.SelectMany(g => settings.GetEnemyPool(g, level, types ?? Regular)).Where(e => e != null).ToList();
             var result = new List<CharacterInfo>();
             List<CharacterInfo> fits;
             while ((fits = pool.Where(e => e.EnemyBasePointValue <= points).ToList()).Count > 0)
@@ -542,6 +541,7 @@ namespace Burst2Flame
             shrineHexes.Clear();
             GroundEffects.Clear();
             GUIManager.instance.CurrentGuiState = GUIState.Battle;
+            GUIManager.instance.TopText = null;
             Debug.Log("[Game] a battle begins");
         }
 

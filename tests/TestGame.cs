@@ -21,6 +21,7 @@ sealed class TestGame : IDisposable
         File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"), "[General]\n" + config);
         // A hot reload in the game brings a fresh assembly; here the same one is loaded again.
         typeof(WaveNet).GetField("_unloaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+        UnityEngine.Random.InitState(7);
         if (menuFirst) Boot.Up(Path.Combine(Folder, "data"));
         Chainloader.Start(typeof(StolenRealmModAPI.StolenRealmMod).Assembly, typeof(Plugin).Assembly);
         if (!menuFirst) { Boot.Up(Path.Combine(Folder, "data")); Frames(1); }
@@ -39,6 +40,37 @@ sealed class TestGame : IDisposable
     /// <summary>The button of a menu page that carries this label.</summary>
     public static UnityEngine.UI.Button Button(GameObject page, string label) =>
         page.GetComponentsInChildren<TextMeshProUGUI>(true).First(t => t.text == label).transform.Parent.GetComponent<UnityEngine.UI.Button>();
+
+    public static void Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 600 && !condition(); i++) Frames(1);
+        Assert.True(condition(), "never got there");
+    }
+
+    public static Root Battle => NetworkingManager.Instance.NetworkManager.Root;
+
+    public static List<Character> Enemies() => Battle.CharactersInBattle.Where(c => c.TeamIndex == 1 && !c.IsDead).ToList();
+
+    /// <summary>From the Wave Defense button to wave 1 with the party placed.</summary>
+    public static Character StartRun()
+    {
+        var hero = Hero("Aria");
+        Click(MainMenu.Instance.gameModeControlsSinglePlayer, WaveMenu.Label);
+        CharacterChoiceManager.Instance.ChooseTile(hero);
+        CharacterChoiceManager.Instance.AcceptButtonPressed();
+        Until(() => Waves.Active);
+        GameLogic.instance.EndPlacement();
+        Frames(3);
+        return hero;
+    }
+
+    /// <summary>The player kills every enemy standing; the next wave comes, or the run ends.</summary>
+    public static void ClearWave()
+    {
+        var wave = Waves.Wave;
+        foreach (var enemy in Enemies()) enemy.Kill();
+        Until(() => Waves.Wave > wave || !Waves.Active);
+    }
 
     /// <summary>The player opens a page and clicks a button on it.</summary>
     public static void Click(GameObject page, string label)
