@@ -8,19 +8,27 @@ static class Screen
 {
     static readonly Dictionary<string, string> Seen = new Dictionary<string, string>();
 
+    /// <summary>With another player's process on the other end, frames keep pace with the clock.</summary>
+    public static bool RealTime;
+
+    /// <summary>What the game's own netcode does after each frame, where the example plays it.</summary>
+    public static Action EachFrame;
+
     public static void Frames(int count)
     {
         for (var i = 0; i < count; i++)
         {
             Engine.RunFrame();
+            EachFrame?.Invoke();
             Look();
+            if (RealTime) Thread.Sleep(20);
         }
     }
 
     public static void Seconds(float seconds) => Frames((int)Math.Ceiling(seconds / Engine.FrameStep));
 
     /// <summary>Frames until the condition holds, for at most the given seconds.</summary>
-    public static void Until(Func<bool> condition, float seconds = 30f)
+    public static void Until(Func<bool> condition, float seconds = 60f)
     {
         for (var i = 0; i < seconds / Engine.FrameStep && !condition(); i++) Frames(1);
         if (!condition()) throw new TimeoutException("the screen never got there");

@@ -20,9 +20,10 @@ public enum GUIState { GameMode, Town, Island, Battle }
 /// <summary>Puts the game up, as its start does: the scene's managers and the main menu.</summary>
 public static class Boot
 {
-    public static void Up(string dataFolder)
+    public static void Up(string dataFolder, string player = "Player")
     {
         FileSystem.persistentDataPath = dataFolder;
+        Steamworks.SteamClient.Init(76561190000000000UL + (ulong)player.Sum(ch => ch * 131), player);
         Directory.CreateDirectory(dataFolder);
         var game = new GameObject("Game");
         GlobalSettingsManager.instance = new GlobalSettingsManager();
@@ -139,14 +140,14 @@ public class MainMenu : MonoBehaviour
     public void HostMultiplayerPlayFab(bool resumeQuest)
     {
         Session(nameof(HostMultiplayerPlayFab), resumeQuest, false);
-        SteamManager.instance.CurrentLobby = new Lobby(SteamManager.instance.NewLobbyId(), Steamworks.SteamClient.SteamId);
+        SteamManager.instance.CurrentLobby = Lobby.Create();
     }
 
     /// <summary>A guest joins a host's game, by IP or through its Steam lobby.</summary>
     public void JoinGame(Lobby? lobby)
     {
-        Session("JoinGame", false, false, false);
         SteamManager.instance.CurrentLobby = lobby;
+        Session("JoinGame", false, false, false);
     }
 
     void Session(string how, bool resumeQuest, bool single, bool server = true)
@@ -232,6 +233,7 @@ public class NetworkingManager : MonoBehaviour
         LoadingScreen.Instance.StopAllCoroutines();
         LoadingScreen.Instance.IsLoading = LoadingScreen.Instance.MainFadeActive = false;
         CharacterChoiceManager.Instance.gameObject.SetActive(false);
+        ConfirmWindow.Instance.gameObject.SetActive(false);
         GUIManager.instance.CurrentGuiState = GUIState.GameMode;
         MainMenu.Instance.gameObject.SetActive(true);
         MainMenu.Instance.OpenPage(MainMenu.Instance.mainControls);
@@ -735,11 +737,8 @@ namespace Burst2Flame
     {
         public static SteamManager instance;
         public Lobby? CurrentLobby;
-        ulong _lobbies;
 
         private void Awake() => instance = this;
-
-        internal ulong NewLobbyId() => (ulong)DateTime.UtcNow.Ticks * 10 + ++_lobbies;
     }
 }
 

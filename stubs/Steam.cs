@@ -29,7 +29,6 @@ namespace Steamworks
             IsValid = true;
         }
 
-        public static void Shutdown() => IsValid = false;
     }
 }
 
@@ -37,17 +36,29 @@ namespace Steamworks.Data
 {
     public struct Lobby
     {
-        /// <summary>Where the lobbies' data is kept; the host sets it.</summary>
+        /// <summary>Where the lobbies' data is kept, one file each; the host program sets it.</summary>
         public static string LobbyFolder = Path.Combine(Path.GetTempPath(), "steam-lobbies");
 
         public SteamId Id;
-        public SteamId Owner;
 
-        public Lobby(SteamId id, SteamId owner) { Id = id; Owner = owner; }
+        public Lobby(SteamId id) { Id = id; }
 
         string PathOf => Path.Combine(LobbyFolder, Id.Value + ".txt");
 
-        public bool IsOwnedBy(SteamId id) => Owner.Value == id.Value;
+        /// <summary>A new lobby owned by this client.</summary>
+        public static Lobby Create()
+        {
+            Directory.CreateDirectory(LobbyFolder);
+            var lobby = new Lobby((ulong)DateTime.UtcNow.Ticks);
+            File.WriteAllText(lobby.PathOf, "owner=" + SteamClient.SteamId);
+            return lobby;
+        }
+
+        /// <summary>The lobbies there are, newest first.</summary>
+        public static IEnumerable<Lobby> List() => !Directory.Exists(LobbyFolder) ? Enumerable.Empty<Lobby>() :
+            Directory.GetFiles(LobbyFolder, "*.txt").Select(f => ulong.Parse(Path.GetFileNameWithoutExtension(f))).OrderByDescending(id => id).Select(id => new Lobby(id));
+
+        public bool IsOwnedBy(SteamId id) => GetData("owner") == id.ToString();
 
         Dictionary<string, string> Read() => File.Exists(PathOf)
             ? File.ReadAllLines(PathOf).Select(l => l.Split(new[] { '=' }, 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1])
@@ -58,7 +69,6 @@ namespace Steamworks.Data
             if (!SteamClient.IsValid || !IsOwnedBy(SteamClient.SteamId)) return false;
             var data = Read();
             data[key] = value;
-            Directory.CreateDirectory(LobbyFolder);
             File.WriteAllLines(PathOf, data.Select(e => e.Key + "=" + e.Value));
             return true;
         }

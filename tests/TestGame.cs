@@ -14,11 +14,20 @@ sealed class TestGame : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "wavedefense-test-" + Guid.NewGuid().ToString("N"));
 
+    /// <summary>ModNet's port in this test, a free one on this machine.</summary>
+    public readonly int Port;
+
     public TestGame(string config = "", bool menuFirst = false)
     {
         Paths.BepInExRootPath = Path.Combine(Folder, "BepInEx");
         Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg"), "[General]\n" + config);
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.belretec.modnet.cfg"), $"[Network]\nHost = localhost\nPort = {Port}\n");
+        Steamworks.Data.Lobby.LobbyFolder = Path.Combine(Folder, "lobbies");
         // A hot reload in the game brings a fresh assembly; here the same one is loaded again.
         typeof(WaveNet).GetField("_unloaded", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
         UnityEngine.Random.InitState(7);
@@ -43,7 +52,7 @@ sealed class TestGame : IDisposable
 
     public static void Until(Func<bool> condition)
     {
-        for (var i = 0; i < 600 && !condition(); i++) Frames(1);
+        for (var i = 0; i < 600 && !condition(); i++) { Frames(1); Thread.Sleep(5); }
         Assert.True(condition(), "never got there");
     }
 
