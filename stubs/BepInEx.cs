@@ -75,7 +75,6 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public string Description { get; internal set; }
     }
 
     /// <summary>Reads a plugin's .cfg: a "[Section]" line, then "Key = value" lines.</summary>
@@ -103,7 +102,7 @@ namespace BepInEx.Configuration
         {
             var value = _values.TryGetValue(section + "." + key, out var text)
                 ? (T)Convert.ChangeType(text, typeof(T), System.Globalization.CultureInfo.InvariantCulture) : defaultValue;
-            return new ConfigEntry<T> { Value = value, Description = description };
+            return new ConfigEntry<T> { Value = value };
         }
     }
 }
@@ -118,7 +117,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 

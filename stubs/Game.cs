@@ -322,7 +322,6 @@ namespace Burst2Flame
         public EnemyType enemyType;
         public float EnemyBasePointValue;
         public int MinLevel;
-        public override string ToString() => name;
     }
 
     public class Character
@@ -346,8 +345,6 @@ namespace Burst2Flame
             if (Cell != null && Cell.Player == this) Cell.Player = null;
             if (!DespawnedNoRewards && TeamIndex == 1) GameLogic.instance.Experience += Mathf.RoundToInt(Info?.EnemyBasePointValue ?? 0);
         }
-
-        public override string ToString() => CharacterName;
     }
 
     public class HexCell
@@ -362,7 +359,6 @@ namespace Burst2Flame
 
     public class GroundEffect
     {
-        public string Name;
         public Character Source;
         public HexCell Cell;
     }
@@ -593,7 +589,7 @@ namespace Burst2Flame
                 usedHexes.Add(cell);
                 Root.CharactersInBattle.Add(shrine);
                 Root.AllCharacters.Add(shrine);
-                if (withAuras) GroundEffects.Add(new GroundEffect { Name = shrine.CharacterName + " aura", Source = shrine, Cell = cell });
+                if (withAuras) GroundEffects.Add(new GroundEffect { Source = shrine, Cell = cell });
                 yield return null;
             }
         }

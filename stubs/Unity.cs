@@ -25,8 +25,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         /// <summary>Copies a GameObject with its components and children, as a prefab is copied.</summary>
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays = false) where T : Object
         {
@@ -90,7 +88,6 @@ namespace UnityEngine
         public Transform transform { get; internal set; }
         public bool activeSelf { get; internal set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public GameObject(string name = "GameObject", params Type[] components)
         {
@@ -215,7 +212,6 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> Stack = new Stack<IEnumerator>();
         internal MonoBehaviour Owner;
         internal object Wait;
-        internal bool Done;
     }
 
     public class MonoBehaviour : Behaviour
@@ -265,7 +261,6 @@ namespace UnityEngine
         public static void RunFrame()
         {
             Time.unscaledTime += FrameStep;
-            Time.frameCount++;
             var live = Roots.ToList().SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>()).ToList();
             foreach (var b in live.Where(b => !b.started)) { b.started = true; b.Message("Start"); }
             foreach (var b in live.Where(b => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy)) b.Message("Update");
@@ -291,7 +286,6 @@ namespace UnityEngine
         {
             if (c.Owner == null || !c.Owner.gameObject.activeInHierarchy) { Coroutines.Remove(c); return; }
             if (c.Wait is WaitForSecondsRealtime w && Time.unscaledTime < w.Until) return;
-            if (c.Wait is Coroutine inner && !inner.Done) return;
             while (c.Stack.Count > 0)
             {
                 var top = c.Stack.Peek();
@@ -303,7 +297,6 @@ namespace UnityEngine
                 c.Wait = top.Current;
                 return;
             }
-            c.Done = true;
             Coroutines.Remove(c);
         }
     }
@@ -311,10 +304,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float unscaledTime { get; internal set; }
-        public static float time => unscaledTime;
         public static float realtimeSinceStartup => unscaledTime;
-        public static float deltaTime => Engine.FrameStep;
-        public static int frameCount { get; internal set; }
     }
 
     public static class Debug
@@ -359,7 +349,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1, 1, 1, 1);
-        public override string ToString() => $"RGBA({r:0.##}, {g:0.##}, {b:0.##}, {a:0.##})";
     }
 
     public static class ColorUtility
@@ -394,8 +383,7 @@ namespace UnityEngine
         public AnimationClip clip;
         readonly Dictionary<string, AnimationState> _states = new Dictionary<string, AnimationState>();
         public AnimationState this[string clipName] => _states.TryGetValue(clipName, out var s) ? s : _states[clipName] = new AnimationState();
-        public string Playing { get; private set; }
-        public bool Play(string clipName) { Playing = clipName; return true; }
+        public bool Play(string clipName) => _states.ContainsKey(clipName) || clip?.name == clipName;
     }
 }
 
@@ -417,7 +405,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> _listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke()
         {

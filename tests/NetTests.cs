@@ -13,6 +13,19 @@ public class NetTests
     static ConfirmWindow Popup => ConfirmWindow.Instance;
     const string NotReady = "Multiplayer isn't ready yet: wait a few seconds.";
 
+    /// <summary>The plugin's player joins the test's host by IP with Bram, a level 18 hero, and is in town.</summary>
+    static Peer JoinByIP(TestGame game, string hostPlugins)
+    {
+        var bram = Hero("Bram", level: 18);
+        var host = Peer.Host(game.Port);
+        Menu.JoinGame(null);
+        Chooser.ChooseTile(bram);
+        Chooser.AcceptButtonPressed();
+        host.AwaitGuest();
+        host.Hello("Host", hostPlugins);
+        return host;
+    }
+
     [Fact]
     public void Host_MarksTheLobby_RefusesStartWithTheReasonInOrder_SendsTheRunAndLeavesLast()
     {
@@ -67,13 +80,7 @@ public class NetTests
     public void Guest_FollowsTheHost_WarnedOnce_FlagsTheRemoved_NotesItsRecords_ResultsOnTheIsland()
     {
         using var game = new TestGame();
-        var bram = Hero("Bram", level: 18);
-        using var host = Peer.Host(game.Port);
-        Menu.JoinGame(null);
-        Chooser.ChooseTile(bram);
-        Chooser.AcceptButtonPressed();
-        host.AwaitGuest();
-        host.Hello("Host", "com.belretec.wavedefense=0.9.1");
+        using var host = JoinByIP(game, "com.belretec.wavedefense=0.9.1");
         host.Send("mode|0.9.1");
         Until(() => WaveMode.Chosen && Popup.gameObject.activeSelf);
         Assert.Contains("not Bram.", Popup.Text);
@@ -83,6 +90,7 @@ public class NetTests
 
         host.Send("wave|5|Lich");
         Until(() => GUIManager.instance.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text.Contains("LICH")));
+        Assert.False(Popup.gameObject.activeSelf);
         // Had the guest's game a copy of the battle: only ids that name its own characters are flagged.
         var root = Net.NetworkManager.Root = new Root();
         var (a, b) = (new Character(), new Character());
@@ -124,13 +132,7 @@ public class NetTests
     public void Messages_IgnoredAfterDevUnload()
     {
         using var game = new TestGame();
-        var bram = Hero("Bram", level: 18);
-        using var host = Peer.Host(game.Port);
-        Menu.JoinGame(null);
-        Chooser.ChooseTile(bram);
-        Chooser.AcceptButtonPressed();
-        host.AwaitGuest();
-        host.Hello("Host", "");
+        using var host = JoinByIP(game, "");
         Plugin.DevUnload();
         host.Send("mode|0.9.1");
         host.Send("wave|2|");
