@@ -44,7 +44,6 @@ public static class Boot
         results.VictoryAnim.clip = new AnimationClip { name = "VictoryGrow", length = 1.5f };
         ((RectTransform)results.VictoryAnim.transform).anchoredPosition = new Vector2(0, 100);
         Child(results.VictoryAnim, "Text", true).AddComponent<Text>().text = "VICTORY";
-        results.VictoryAnim.gameObject.SetActive(false);
         Child(gui, "Main Menu", true).AddComponent<MainMenu>();
     }
 
