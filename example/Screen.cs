@@ -49,8 +49,9 @@ static class Screen
         Show("screen", gui.CurrentGuiState.ToString());
         var menu = MainMenu.Instance;
         var page = new[] { menu.gameModeControlsSinglePlayer, menu.gameModeControlsOnline, menu.gameModeControlsIP }.FirstOrDefault(p => p.activeInHierarchy);
-        Show("menu", page == null ? null : page.name + " page: " + string.Join(" | ", Enumerable.Range(0, page.transform.Find("Buttons").childCount)
-            .Select(i => page.transform.Find("Buttons").GetChild(i)).Where(b => b.gameObject.activeSelf).Select(Button)));
+        var buttons = page?.transform.Find("Buttons");
+        Show("menu", page == null ? null : page.name + " page: " + string.Join(" | ", Enumerable.Range(0, buttons.childCount)
+            .Select(buttons.GetChild).Where(b => b.gameObject.activeSelf).Select(Button)));
         var chooser = CharacterChoiceManager.Instance;
         Show("heroes", !CharacterChoiceManager.IsNotNullAndIsActive ? null : $"{chooser.AllMyCharactersInCurrentGameMode.Count} heroes: " +
             string.Join(", ", chooser.Tiles.Select(c => $"{c.CharacterName} (level {c.Level})")) + (chooser.createCharacterBtn.gameObject.activeSelf ? " [Create a hero]" : ""));
@@ -59,14 +60,20 @@ static class Screen
             string.Join(" ", popup.Buttons.Select(b => $"[{b.label}]")));
         Show("top bar", gui.CurrentGuiState == GUIState.Battle ? gui.TopText : null);
         Show("title", string.Join(" ", gui.GetComponentsInChildren<Text>().Where(t => t.transform.Parent?.Parent?.gameObject.name == "Wave Defense Title")
-            .Select(t => System.Text.RegularExpressions.Regex.Replace(t.text, "<[^>]+>", "").Replace("\n", " "))) is var t && t.Length > 0 ? t : null);
-        Show("results", PostBattleManager.Instance?.Shown?.Replace("<size=120>", "").Replace("</size>", "").Replace("<size=44>", "").Replace("\n", " "));
+            .Select(t => Plain(t.text))) is var t && t.Length > 0 ? t : null);
+        var results = PostBattleManager.Instance?.Shown;
+        Show("results", results == null ? null : Plain(results));
     }
 
+    /// <summary>Rich text as it reads: tags dropped, lines joined.</summary>
+    static string Plain(string text) => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", "").Replace("\n", " ");
+
+    /// <summary>A button's visible texts, and whether it is locked and its label dimmed.</summary>
     static string Button(Transform b)
     {
-        var labels = b.GetComponentsInChildren<TextMeshProUGUI>(true).Where(l => l.gameObject.activeInHierarchy).Select(l => l.text);
-        var button = b.GetComponent<UnityEngine.UI.Button>();
-        return string.Join(" / ", labels) + (button.interactable ? "" : " (locked, dimmed)".Replace(", dimmed", b.GetComponentInChildren<TextMeshProUGUI>().color.a < 1 ? ", dimmed" : ""));
+        var labels = b.GetComponentsInChildren<TextMeshProUGUI>();
+        var text = string.Join(" / ", labels.Select(l => l.text));
+        if (b.GetComponent<UnityEngine.UI.Button>().interactable) return text;
+        return text + (labels[0].color.a < 1 ? " (locked, dimmed)" : " (locked)");
     }
 }
