@@ -5,7 +5,8 @@ using WaveDefense;
 
 /// <summary>The two players of a multiplayer game, each in a process of its own: run the host and the guest
 /// side by side. What the game's own netcode would do (the guest's hero on the host, the guest's game following
-/// the host's from town to island to battle, a word between the players) goes over a ModNet channel of its own.</summary>
+/// the host's from town to island to battle, the battle's characters in the host's order, a word between the players)
+/// goes over a ModNet channel of its own.</summary>
 static class Multiplayer
 {
     static MainMenu menu => MainMenu.Instance;
@@ -36,7 +37,7 @@ static class Multiplayer
             net.PartyCharacters.Add(guests[m.From.Name] = new Character { CharacterName = p[1], Level = int.Parse(p[2]), Owned = false });
             Console.WriteLine($"> {m.From.Name} is in town with {p[1]} (level {p[2]})");
         });
-        string sent = null;
+        string sent = null, battle = null;
         Screen.EachFrame = () =>
         {
             foreach (var gone in guests.Keys.Where(n => ModNetApi.Players.All(p => p.Name != n)).ToList())
@@ -46,8 +47,10 @@ static class Multiplayer
                 Console.WriteLine($"> {gone} left the game");
             }
             var state = GUIManager.instance.CurrentGuiState.ToString();
-            if (!ModNetApi.Ready) sent = null;
+            var all = string.Join(",", net.NetworkManager.Root?.AllCharacters.Select(c => c.CharacterInfoGuidString) ?? []);
+            if (!ModNetApi.Ready) sent = battle = null;
             else if (state != sent && state != "GameMode" && ModNetApi.Send("game", "state|" + state, null)) sent = state;
+            if (ModNetApi.Ready && all != battle && ModNetApi.Send("game", "battle|" + all, null)) battle = all;
         };
 
         Console.WriteLine("> the host hosts by IP with the Wave Defense button");
@@ -93,6 +96,8 @@ static class Multiplayer
         {
             var p = m.Payload.Split('|');
             if (p[0] == "state") GUIManager.instance.CurrentGuiState = Enum.Parse<GUIState>(p[1]);
+            if (p[0] == "battle") net.NetworkManager.Root = p[1] == "" ? null : new Root
+                { AllCharacters = p[1].Split(',').Select(g => new Character { CharacterInfoGuidString = g }).ToList() };
             if (p[0] == "chat") Console.WriteLine($"> {m.From.Name} says: {heard = p[1]}");
         });
         var told = false;
