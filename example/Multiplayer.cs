@@ -46,11 +46,11 @@ static class Multiplayer
                 guests.Remove(gone);
                 Console.WriteLine($"> {gone} left the game");
             }
+            if (!ModNetApi.Ready) { sent = battle = null; return; }
             var state = GUIManager.instance.CurrentGuiState.ToString();
+            if (state != sent && state != "GameMode" && ModNetApi.Send("game", "state|" + state, null)) sent = state;
             var all = string.Join(",", net.NetworkManager.Root?.AllCharacters.Select(c => c.CharacterInfoGuidString) ?? []);
-            if (!ModNetApi.Ready) sent = battle = null;
-            else if (state != sent && state != "GameMode" && ModNetApi.Send("game", "state|" + state, null)) sent = state;
-            if (ModNetApi.Ready && all != battle && ModNetApi.Send("game", "battle|" + all, null)) battle = all;
+            if (all != battle && ModNetApi.Send("game", "battle|" + all, null)) battle = all;
         };
 
         Console.WriteLine("> the host hosts by IP with the Wave Defense button");

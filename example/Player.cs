@@ -6,7 +6,6 @@ using WaveDefense;
 /// <summary>What the player does: clicks, and a run played from town.</summary>
 static class Player
 {
-    static MainMenu menu => MainMenu.Instance;
     static NetworkingManager net => NetworkingManager.Instance;
 
     public static Character Hero(string name) => GameLogic.instance.AllMyCharacters.First(c => c.CharacterName == name);
@@ -46,9 +45,8 @@ static class Player
 
     public static void Press(string label)
     {
-        var page = new[] { menu.gameModeControlsSinglePlayer, menu.gameModeControlsOnline, menu.gameModeControlsIP }.First(p => p.activeInHierarchy);
         Console.WriteLine($"> the player clicks {label}");
-        page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.text == label).transform.Parent.GetComponent<UnityEngine.UI.Button>().Press();
+        Screen.Page.GetComponentsInChildren<TextMeshProUGUI>().First(t => t.text == label).transform.Parent.GetComponent<UnityEngine.UI.Button>().Press();
         Screen.Frames(1);
     }
 }

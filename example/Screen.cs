@@ -34,6 +34,10 @@ static class Screen
         if (!condition()) throw new TimeoutException("the screen never got there");
     }
 
+    /// <summary>The menu's mode page that shows, if one does.</summary>
+    public static GameObject Page => new[] { MainMenu.Instance.gameModeControlsSinglePlayer, MainMenu.Instance.gameModeControlsOnline,
+        MainMenu.Instance.gameModeControlsIP }.FirstOrDefault(p => p.activeInHierarchy);
+
     static void Show(string what, string now)
     {
         Seen.TryGetValue(what, out var before);
@@ -47,8 +51,7 @@ static class Screen
         var gui = GUIManager.instance;
         if (gui == null) return;
         Show("screen", gui.CurrentGuiState.ToString());
-        var menu = MainMenu.Instance;
-        var page = new[] { menu.gameModeControlsSinglePlayer, menu.gameModeControlsOnline, menu.gameModeControlsIP }.FirstOrDefault(p => p.activeInHierarchy);
+        var page = Page;
         var buttons = page?.transform.Find("Buttons");
         Show("menu", page == null ? null : page.name + " page: " + string.Join(" | ", Enumerable.Range(0, buttons.childCount)
             .Select(buttons.GetChild).Where(b => b.gameObject.activeSelf).Select(Button)));
