@@ -71,11 +71,11 @@ namespace WaveDefense
 
 
         /// <summary>
-        /// Only living enemies without a summon master are counted, not summoned units.
+        /// Only living shrines without a summon master are counted, not enemies or summoned units.
         /// </summary>
         internal static List<Character> OnField()
             => NetworkingManager.Instance?.NetworkManager?.Root?.CharactersInBattle
-               .Where(c => c != null && c.CharacterType == CharacterType.Enemy && !c.IsDead && c.SummonMaster == null).ToList()
+               .Where(c => c != null && c.CharacterType == CharacterType.Shrine && !c.IsDead && c.SummonMaster == null).ToList()
                ?? new List<Character>();
 
         /// <summary>Drop every shrine on the field and the aura each one has down.</summary>

@@ -310,8 +310,8 @@ namespace Burst2Flame
     public enum EnemyType { Monster, Elite, Swarm, Raid, Champion, Boss }
     public enum TerrainType { Forest, Grassland, Volcanic, Tundra }
     public enum TimeOfDay { Day, Night }
-    /// <summary>Enemy is the type of a field object that stands on no team, such as a shrine.</summary>
-    public enum CharacterType { Hero, Monster, Enemy }
+    /// <summary>Shrine is the type of a field object that stands on no team.</summary>
+    public enum CharacterType { Hero, Enemy, Shrine }
     public enum QuestAIType { None }
     public enum QuestNodeType { Town, World, Place }
 
@@ -514,7 +514,7 @@ namespace Burst2Flame
             var c = new Character
             {
                 CharacterName = string.IsNullOrEmpty(name) ? info.name : name, Info = info, Level = level, TeamIndex = teamIndex,
-                Health = health, MaxHealth = health, CharacterType = CharacterType.Monster, SummonMaster = summonMaster, Cell = cell,
+                Health = health, MaxHealth = health, CharacterType = CharacterType.Enemy, SummonMaster = summonMaster, Cell = cell,
             };
             cell.Player = c;
             if (addToBattle) { Root.CharactersInBattle.Add(c); Root.AllCharacters.Add(c); }
@@ -582,7 +582,7 @@ namespace Burst2Flame
             var count = Mathf.CeilToInt(candidates.Count / (float)GlobalSettingsManager.instance.globalSettings.shrinePerNumWalkable);
             foreach (var cell in free.Take(count))
             {
-                var shrine = new Character { CharacterName = names[random.Next(names.Length)], CharacterType = CharacterType.Enemy, TeamIndex = -1, Cell = cell };
+                var shrine = new Character { CharacterName = names[random.Next(names.Length)], CharacterType = CharacterType.Shrine, TeamIndex = -1, Cell = cell };
                 cell.Player = shrine;
                 shrineHexes.Add(cell);
                 usedHexes.Add(cell);

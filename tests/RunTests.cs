@@ -114,10 +114,15 @@ public class RunTests
         Assert.Equal(Waves.MaxAlive, Enemies().Count);
         Assert.Equal(EnemyType.Boss, Enemies()[0].Info.enemyType);
         Assert.Single(Enemies(), e => e.Info.enemyType == EnemyType.Boss);
+        var shrines = Shrines.OnField();
+        ClearWave();
+        // The boss wave is over: the shrines are renewed, and the new wave's enemies stay.
+        Assert.Equal(Waves.MaxAlive, Enemies().Count);
+        Assert.DoesNotContain(Battle.CharactersInBattle, shrines.Contains);
 
         foreach (var pool in Settings.Pools.Values) pool.RemoveAll(e => e.enemyType == EnemyType.Boss);
         Settings.GeneratedBattlePointTotal = 200;
-        for (var wave = 5; wave < 10; wave++) ClearWave();
+        for (var wave = 6; wave < 10; wave++) ClearWave();
         Assert.Equal(10, Waves.Wave);
         Assert.DoesNotContain(Enemies(), e => e.Info.enemyType == EnemyType.Boss);
         Assert.All(Enemies().Take(2), e => Assert.Contains(e.Info.enemyType, new[] { EnemyType.Elite, EnemyType.Champion }));
