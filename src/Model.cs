@@ -4,10 +4,6 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Burst2Flame;
-using Burst2Flame.Observable;
-using Stolen_Realm_Helper_Script;
-using StolenRealmModAPI;
-using UnityEngine;
 
 namespace WaveDefense
 {

@@ -2,13 +2,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Stolen_Realm_Helper_Script;
-using StolenRealmModAPI;
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using Burst2Flame;
-using Burst2Flame.Observable;
 using UnityEngine;
 
 namespace WaveDefense

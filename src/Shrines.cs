@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using Burst2Flame;
-using Burst2Flame.Observable;
 using MapMaker;
 using Stolen_Realm_Helper_Script;
 using UnityEngine;

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
-using TMPro;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace WaveDefense

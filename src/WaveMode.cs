@@ -1,15 +1,10 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using Burst2Flame;
 using Stolen_Realm_Script;
-using StolenRealmModAPI;
-using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace WaveDefense
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Burst2Flame;
-using HarmonyLib;
-using ModNet;
 using UnityEngine;
 using MapMaker;
 using CharacterInfo = Burst2Flame.CharacterInfo;

@@ -423,11 +423,6 @@ namespace UnityEngine.Events
     }
 }
 
-namespace UnityEngine.SceneManagement
-{
-    public static class SceneManager { }
-}
-
 namespace UnityEngine.UI
 {
     public enum VerticalWrapMode { Truncate, Overflow }
