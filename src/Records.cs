@@ -25,7 +25,7 @@ namespace WaveDefense
         public static Result Last { get; private set; }
 
 
-        public static string FilePath => Path.Combine(FileSystem.persistentDataPath, FileName);
+        public static string FilePath => Path.Combine(Application.persistentDataPath, FileName);
 
         /// <summary>
         /// Heroes without a Guid are left out, since records are keyed by Guid.

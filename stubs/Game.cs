@@ -22,7 +22,7 @@ public static class Boot
 {
     public static void Up(string dataFolder, string player = "Player")
     {
-        FileSystem.persistentDataPath = dataFolder;
+        Application.persistentDataPath = dataFolder;
         Steamworks.SteamClient.Init(76561190000000000UL + (ulong)player.Sum(ch => ch * 131), player);
         Directory.CreateDirectory(dataFolder);
         var game = new GameObject("Game");
@@ -54,11 +54,6 @@ public static class Boot
         go.SetActive(active);
         return go;
     }
-}
-
-public static class FileSystem
-{
-    public static string persistentDataPath;
 }
 
 public class GUIManager : MonoBehaviour
@@ -599,7 +594,7 @@ namespace Burst2Flame
     /// <summary>The campaign's quest save, in the game's data folder.</summary>
     public static class GlobalSaveData
     {
-        static string QuestFile => Path.Combine(FileSystem.persistentDataPath, "CampaignQuest.sav");
+        static string QuestFile => Path.Combine(Application.persistentDataPath, "CampaignQuest.sav");
 
         public static void SaveQuestState() => Write("started");
         public static void SaveCampaignQuest() => Write("saved");

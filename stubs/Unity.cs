@@ -307,6 +307,11 @@ namespace UnityEngine
         public static float realtimeSinceStartup => unscaledTime;
     }
 
+    public static class Application
+    {
+        public static string persistentDataPath { get; internal set; }
+    }
+
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);

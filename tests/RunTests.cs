@@ -50,7 +50,7 @@ public class RunTests
     public void Campaign_QuestNeitherSavedNorCleared_LevelIsTheMaximumDuringAQuest()
     {
         using var game = new TestGame();
-        var save = Path.Combine(FileSystem.persistentDataPath, "CampaignQuest.sav");
+        var save = Path.Combine(UnityEngine.Application.persistentDataPath, "CampaignQuest.sav");
         Hero("Aria");
         Click(MainMenu.Instance.gameModeControlsSinglePlayer, WaveMenu.Label);
         NetworkingManager.Instance.PartyCharacters.Add(new Character { Level = 12 });
