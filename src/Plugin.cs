@@ -77,7 +77,7 @@ namespace WaveDefense
                 WaveMenu.Add(MainMenu.Instance);
             }
 
-            Logger.LogInfo("Wave Defense v0.9.1 loaded.");
+            Logger.LogInfo($"{PluginName} v{PluginVersion} loaded.");
         }
 
 

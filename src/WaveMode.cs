@@ -38,7 +38,7 @@ public static class WaveMode
             // plugin path is the fallback then.
             if (string.IsNullOrEmpty(asm) &&
                 BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(
-                    "com.belretec.wavedefense", out var info)) asm = info.Location;
+                    Plugin.PluginGuid, out var info)) asm = info.Location;
             return Path.GetDirectoryName(asm);
         }
     }

@@ -50,7 +50,7 @@ public static class WaveNet
 
     // ---------- Messages ----------
 
-    internal static void SendMode()               => Send("mode|0.9.1");
+    internal static void SendMode()               => Send("mode|" + Plugin.PluginVersion);
     /// <summary>
     /// The boss name has '|' replaced so it can't split the message fields.
     /// </summary>
@@ -122,7 +122,7 @@ public static class WaveNet
         var miss = Bridge.WithoutTheMod();
         // Players without the mod would miss every message, so the run waits for them.
         if (miss.Count > 0) return "Not everyone is ready: " + string.Join(", ", miss) +
-            " (still joining, or without Wave Defense 0.9.1).";
+            " (still joining, or without Wave Defense " + Plugin.PluginVersion + ").";
         var weak = NetworkingManager.Instance.PartyCharacters
             .Where(c => c != null && !WaveMode.Qualifies(c)).Select(c => c.CharacterName).ToList();
         if (weak.Count > 0) return "Only level 30 campaign heroes can play Wave Defense, not " +
@@ -225,7 +225,7 @@ public static class WaveNet
         internal static bool Send(string payload) => ModNet.ModNetApi.Send(Channel, payload, null);
 
         internal static List<string> WithoutTheMod() =>
-            ModNet.ModNetApi.Players.Where(p => !p.IsMe && !p.Has("com.belretec.wavedefense", "0.9.1"))
+            ModNet.ModNetApi.Players.Where(p => !p.IsMe && !p.Has(Plugin.PluginGuid, Plugin.PluginVersion))
                 .Select(p => p.Name).ToList();
     }
 }

@@ -397,8 +397,8 @@ namespace WaveDefense {
                     ? $", boss {bossName} ({bossCharacter.MaxHealth} HP) + {rest} points"
                     : n % BossEvery == 0 ? ", no boss: elites" : "") +
                 $"): {spawned.Count} enemies: {string.Join("; ", spawned)}");
-            // the shrines are renewed every five waves
-            if ((n - 1) % 5 == 0) {
+            // the shrines are renewed after each boss wave
+            if ((n - 1) % BossEvery == 0) {
                 try { Shrines.Renew(); }
                 catch (Exception e) {
                     Plugin.ModLog.LogWarning($"Wave Defense: shrines: {e}");
