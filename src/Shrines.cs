@@ -49,10 +49,10 @@ namespace WaveDefense
             UsedHexes(gl)?.Clear();
             ShrineHexes(gl)?.Clear();
 
-            var per = Game.Instance;
+            var game = Game.Instance;
             // The map file's terrain is used when it parses, else the current room's terrain.
-            var terrain = Enum.TryParse(file.terrain, out TerrainType t2) ? t2 : per.CurrentRoomTerrainType;
-            gl.StartCoroutine(gl.SpawnShrines(HexCellManager.instance, terrain, per.CurrentRoomTimeOfDay,
+            var terrain = Enum.TryParse(file.terrain, out TerrainType parsed) ? parsed : game.CurrentRoomTerrainType;
+            gl.StartCoroutine(gl.SpawnShrines(HexCellManager.instance, terrain, game.CurrentRoomTimeOfDay,
                 candidates, new System.Random(), true));
 
             // This is an upper bound, not what spawned: with 45 candidates and

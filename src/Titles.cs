@@ -123,8 +123,7 @@ namespace WaveDefense
                 group.blocksRaycasts = false;
                 group.interactable = false;
                 var copy = UnityEngine.Object.Instantiate(title, rect, false);
-                var texts = copy.GetComponentsInChildren<Text>(true);
-                foreach (var one in texts)
+                foreach (var one in copy.GetComponentsInChildren<Text>(true))
                 {
                     one.text = text;
                     one.verticalOverflow = VerticalWrapMode.Overflow;

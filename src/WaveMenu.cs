@@ -215,7 +215,6 @@ namespace WaveDefense
                 _qualifies = WaveMode.AnyQualifies();
                 _nextCheck = Time.realtimeSinceStartup + 1f;
             }
-            var qualifies = _qualifies;
             var enabled = Plugin.Enabled.Value;
             foreach (var entry in Entries)
             {
@@ -230,19 +229,19 @@ namespace WaveDefense
                 {
                     entry.Button.gameObject.SetActive(enabled);
                 }
-                if (entry.Button.interactable != qualifies)
+                if (entry.Button.interactable != _qualifies)
                 {
-                    entry.Button.interactable = qualifies;
+                    entry.Button.interactable = _qualifies;
                 }
                 if (entry.Text != null)
                 {
-                    entry.Text.color = qualifies
+                    entry.Text.color = _qualifies
                         ? entry.TextColor
                         : new Color(entry.TextColor.r, entry.TextColor.g, entry.TextColor.b, 0.4f);
                 }
-                if (entry.Reason != null && entry.Reason.activeSelf == qualifies)
+                if (entry.Reason != null && entry.Reason.activeSelf == _qualifies)
                 {
-                    entry.Reason.SetActive(!qualifies);
+                    entry.Reason.SetActive(!_qualifies);
                 }
             }
         }

@@ -110,7 +110,7 @@ namespace WaveDefense {
             _beganAt = Time.unscaledTime;
             _endTitle = null;
             // The shrines are raised by Tick only after spawn placement is over.
-            Shrines.Due = true;   // raised once spawn placement is over
+            Shrines.Due = true;
             string where = MapBuilder.Current.name;
             Plugin.ModLog.LogInfo($"Wave Defense: run begins on '{where}', wave 1 is the map's " +
                                   $"fight ({LivingEnemies().Count} enemies).");
